@@ -1,0 +1,7 @@
+namespace Providers.AI;
+
+public interface IAiProviderSettingsStore
+{
+    IAiProviderSettings Load();
+    void Save(IAiProviderSettings settings);
+}

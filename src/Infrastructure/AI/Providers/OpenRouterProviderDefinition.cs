@@ -1,0 +1,14 @@
+namespace Providers.AI.Providers;
+
+public sealed class OpenRouterProviderDefinition
+    : OpenAiCompatibleProviderDefinition
+{
+    public OpenRouterProviderDefinition()
+        : base(
+            AiProviderKey.OpenRouter,
+            "OpenRouter",
+            "https://openrouter.ai/api/v1",
+            supportsModelDiscovery: true)
+    {
+    }
+}
