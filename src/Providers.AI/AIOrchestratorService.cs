@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using Providers.AI.Images;
 using Providers.AI.Providers;
-using Providers.Infos;
 
 namespace Providers.AI;
 
@@ -551,7 +550,7 @@ public sealed class AiOrchestratorService : IAiProviderRouter
     ArgumentException.ThrowIfNullOrWhiteSpace(aspectRatio);
 
     var credentials = vault.Load();
-    var provider = imageProvider == AiImageProvider.ChatGPT ? AiProviderKey.OpenAI : AiProviderKey.Gemini;
+    var provider = imageProvider == AiImageProvider.OpenAIImage ? AiProviderKey.OpenAI : AiProviderKey.Gemini;
     var modelId = await modelCatalog.ResolveModelAsync(provider, AiModelCapability.ImageGeneration, cancellationToken).ConfigureAwait(false);
     var providerDefinition = AiProviderRegistry.Get(provider);
     var ratioPrompt = CurrentAiContext.AddImageFreshnessContext(imagePrompt.Trim() + "\n\n" +
@@ -600,7 +599,7 @@ public sealed class AiOrchestratorService : IAiProviderRouter
       throw new ArgumentOutOfRangeException(nameof(videoProvider));
     }
 
-    if (videoProvider is not AiVideoProvider.Gemini)
+    if (videoProvider is not AiVideoProvider.GoogleGeminiOmni)
     {
       throw new NotSupportedException($"Video provider '{videoProvider}' is not supported.");
     }

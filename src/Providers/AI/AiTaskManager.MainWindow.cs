@@ -1,5 +1,4 @@
 using System.Threading.Channels;
-using Desktop.Logging;
 
 namespace Providers.AI;
 

@@ -136,3 +136,39 @@ public static class AiModelGroups
             && Enum.IsDefined(provider);
     }
 }
+
+/// <summary>
+/// Post text, image prompt, and follow-up details returned by the AI for one Facebook post.
+/// </summary>
+public sealed record GeneratedPostContent(
+    string Caption,
+    string ImagePrompt,
+    string? ClarifyingQuestion,
+    string Feeling,
+    string SuggestedTopic);
+
+/// <summary>
+/// Editable suggestions for a post based on one RSS article.
+/// </summary>
+public sealed record RssArticlePostSuggestions(
+    string EnglishTopic,
+    string PostInstructions,
+    string ImageInstructions);
+
+/// <summary>
+/// One feed article handed to the AI as untrusted source data.
+/// </summary>
+public sealed class AiArticle
+{
+    public string FeedName { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string Summary { get; set; } = string.Empty;
+    public string Content { get; set; } = string.Empty;
+    public string Author { get; set; } = string.Empty;
+    public string Url { get; set; } = string.Empty;
+    public string FeedDetails { get; set; } = string.Empty;
+    public IReadOnlyList<string>? Categories { get; set; }
+    public IReadOnlyList<string>? ImageUrls { get; set; }
+    public DateTimeOffset? PublishedUtc { get; set; }
+    public DateTimeOffset? UpdatedUtc { get; set; }
+}

@@ -8,7 +8,7 @@ public sealed class OpenRouterProviderDefinition
             AiProviderKey.OpenRouter,
             "OpenRouter",
             "https://openrouter.ai/api/v1",
-            supportsModelDiscovery: true)
+            supportsModelCatalog: true)
     {
     }
 }

@@ -8,7 +8,7 @@ public sealed class PerplexityProviderDefinition
             AiProviderKey.Perplexity,
             "Perplexity",
             "https://api.perplexity.ai",
-            supportsModelDiscovery: false)
+            supportsModelCatalog: false)
     {
     }
 }

@@ -74,7 +74,7 @@ public sealed class AnthropicProviderDefinition : IAiProviderDefinition
                         id,
                         ReadString(model, "display_name") ?? id,
                         created is null ? "Anthropic Messages API model." : $"Created: {created}",
-                        AiModelCapability.Text | (id.Contains("vision", StringComparison.OrdinalIgnoreCase) ? AiModelCapability.Image : AiModelCapability.None),
+                        AiModelCapability.TextGeneration | (id.Contains("vision", StringComparison.OrdinalIgnoreCase) ? AiModelCapability.ImageInput : AiModelCapability.None),
                         created_at);
             })
             .Where(model => model is not null)

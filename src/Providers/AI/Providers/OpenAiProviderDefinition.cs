@@ -17,7 +17,7 @@ public sealed class OpenAiProviderDefinition() : OpenAiCompatibleProviderDefinit
     "https://api.openai.com/v1",
     true,
     false,
-    null)
+    null), IAiProviderDefinition
 {
     private static readonly HttpClient HttpClient = new();
 

@@ -199,10 +199,6 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 		{
 			throw new FileNotFoundException("The original FacePage vault was not found.", path);
 		}
-		if (!OperatingSystem.IsWindows())
-		{
-			throw new PlatformNotSupportedException("The FacePage vault uses Windows DPAPI CurrentUser protection.");
-		}
 		byte[] array = File.ReadAllBytes(path);
 		byte[]? array2 = null;
 		LegacyFacePageSettings legacySettings;
@@ -304,10 +300,6 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 			WriteDocument(aiProviderVaultDocument);
 			return aiProviderVaultDocument;
 		}
-		if (!OperatingSystem.IsWindows())
-		{
-			throw new PlatformNotSupportedException("The provider vault requires Windows DPAPI CurrentUser protection.");
-		}
 		byte[] array = File.ReadAllBytes(_vaultPath);
 		byte[]? array2 = null;
 		try
@@ -351,10 +343,6 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 
 	private void WriteDocument(AiProviderVaultDocument document)
 	{
-		if (!OperatingSystem.IsWindows())
-		{
-			throw new PlatformNotSupportedException("The provider vault requires Windows DPAPI CurrentUser protection.");
-		}
 		string? directoryName = Path.GetDirectoryName(_vaultPath);
 		if (directoryName == null)
 		{
@@ -450,10 +438,6 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 				if (!text3.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
 				{
 					throw new InvalidDataException($"The inventory key named '{text2}' for {type} is not encrypted with Windows DPAPI CurrentUser.");
-				}
-				if (!OperatingSystem.IsWindows())
-				{
-					throw new PlatformNotSupportedException("The provider inventory uses Windows DPAPI CurrentUser encryption.");
 				}
 				byte[] array = Convert.FromBase64String(text3.Substring(prefix.Length));
 				byte[] array2 = ProtectedData.Unprotect(array, null, DataProtectionScope.CurrentUser);
@@ -605,7 +589,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 		}
 	}
 
-	private static AiModelCapability InferCapabilities(string modelId)
+	internal static AiModelCapability InferCapabilities(string modelId)
 	{
 		string text = modelId.ToLowerInvariant();
 		if (text.Contains("embed") || text.Contains("rerank") || text.Contains("whisper") || text.Contains("tts") || text.Contains("audio") || text.Contains("moderation"))
