@@ -1,3 +1,4 @@
+using System.ClientModel;
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
@@ -223,7 +224,7 @@ public sealed class OpenAiProviderDefinition() : OpenAiCompatibleProviderDefinit
             aspectRatio,
             referenceImageBytes?.Length ?? 0);
         AiTaskContext.Current?.ReportProgress($"Sending image-generation request to {Key}/{modelId}.");
-        var client = new OpenAIClient(apiKey).GetImageClient(modelId);
+        var client = new OpenAIClient(new ApiKeyCredential(apiKey), new OpenAIClientOptions { Endpoint = new Uri(ApiEndpoint) }).GetImageClient(modelId);
         var size = GetSupportedSize(modelId, aspectRatio);
         AiTaskContext.Current?.ReportProgress($"Waiting for {Key}/{modelId} to generate the image.");
         var result = await client.GenerateImageAsync(prompt,
@@ -236,7 +237,7 @@ public sealed class OpenAiProviderDefinition() : OpenAiCompatibleProviderDefinit
         return imageBytes;
     }
 
-    private static async Task<byte[]> EditImageAsync(
+    private async Task<byte[]> EditImageAsync(
         string apiKey,
         string modelId,
         string prompt,
@@ -244,7 +245,7 @@ public sealed class OpenAiProviderDefinition() : OpenAiCompatibleProviderDefinit
         byte[] referenceImageBytes,
         CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/images/edits")
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiEndpoint}/images/edits")
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", apiKey) },
             Content = new MultipartFormDataContent
