@@ -763,6 +763,9 @@ public sealed class AiOrchestratorService : IAiProviderRouter
     AiTextProvider.Ollama => AiProviderKey.Ollama,
     AiTextProvider.HuggingFace => AiProviderKey.HuggingFace,
     AiTextProvider.OpenRouter => AiProviderKey.OpenRouter,
+    AiTextProvider.Anthropic => AiProviderKey.Anthropic,
+    AiTextProvider.Cohere => AiProviderKey.Cohere,
+    AiTextProvider.Copilot => AiProviderKey.Copilot,
     _ => throw new ArgumentOutOfRangeException(nameof(provider), provider, "Unsupported text provider.")
   };
 
