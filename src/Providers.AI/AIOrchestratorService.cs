@@ -110,7 +110,7 @@ public sealed class AiOrchestratorService : IAiProviderRouter
     taskContext?.AddMessage("Assistant", response);
 
     var postContent = ParsePostContent(response);
-    if (!string.IsNullOrWhiteSpace(postContent.ClarifyingQuestion) && taskContext is not null)
+    if (!string.IsNullOrWhiteSpace(postContent.ClarifyingQuestion) && allowClarification && taskContext is not null)
     {
       var answer = await taskContext.AskUserAsync(new AiUserQuestion
       {
@@ -700,7 +700,9 @@ public sealed class AiOrchestratorService : IAiProviderRouter
   }
 
   private static string FormatArticleContext(PostGenerationOptions options)
-    => FormatArticleContext(options.SourceArticle, options.ArticleContext);
+    => options.SourceArticle is null && string.IsNullOrWhiteSpace(options.ArticleContext)
+        ? string.Empty
+        : FormatArticleContext(options.SourceArticle, options.ArticleContext);
 
   private static string FormatArticleContext(AiArticle? article, string? websiteDetails)
   {
@@ -750,7 +752,7 @@ public sealed class AiOrchestratorService : IAiProviderRouter
   }
 
   private static string LimitContext(string? value, int maximumLength)
-      => value!.Length > maximumLength ? value[..maximumLength] + " [truncated]" : value;
+      => value is null ? string.Empty : value.Length > maximumLength ? value[..maximumLength] + " [truncated]" : value;
 
   private static AiProviderKey ToProviderKey(AiTextProvider provider) => provider switch
   {

@@ -72,9 +72,10 @@ public sealed class AiTaskContext
         {
             if (task.Messages.Any(message => message.Role == role && message.Content == content))
                 return;
+            task.Messages.Add(new AiTaskMessage(DateTimeOffset.Now, role, content));
         }
 
-        AddMessage(role, content);
+        updated?.Invoke();
     }
 
     /// <summary>Queues follow-up work visibly as another managed task.</summary>

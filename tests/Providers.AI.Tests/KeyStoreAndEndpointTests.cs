@@ -24,13 +24,15 @@ public sealed class KeyStoreAndEndpointTests
         {
             document.Keys.Add(new AiProviderVaultKey { ProviderId = "OpenAI", Name = "zeta", Value = "sk-zeta" });
             document.Keys.Add(new AiProviderVaultKey { ProviderId = "OpenAI", Name = "Alpha", Value = "sk-alpha" });
+            document.Keys.Add(new AiProviderVaultKey { ProviderId = "ChatGPT", Name = "old", Value = "sk-old" });
             document.Keys.Add(new AiProviderVaultKey { ProviderId = "Imagen", Name = "img", Value = "imagen-key" });
             document.SelectedKeys["OpenAI"] = "zeta";
         });
 
         Assert.Equal("sk-zeta", AiProviderKeyStore.GetApiKey(settings, "ChatGPT"));
+        Assert.Equal("sk-zeta", AiProviderKeyStore.GetApiKey(settings, "OpenAI"));
         Assert.Equal("imagen-key", AiProviderKeyStore.GetApiKey(settings, "Gemini"));
-        Assert.Equal(new[] { "Alpha", "zeta" }, AiProviderKeyStore.GetAvailableKeyNames(settings, "chatgpt"));
+        Assert.Equal(new[] { "Alpha", "old", "zeta" }, AiProviderKeyStore.GetAvailableKeyNames(settings, "chatgpt"));
         Assert.Equal(string.Empty, AiProviderKeyStore.GetApiKey(settings, "Groq"));
 
         settings.SelectedProviderApiKeys["ChatGPT"] = "alpha";

@@ -41,6 +41,7 @@ public sealed class OrchestratorTests(StandInFixture standIn) : IClassFixture<St
         Assert.Empty(post.SuggestedTopic);
         AssertLogged(task);
         Assert.Contains(task.Messages, message => message.Role == "Progress" && message.Content == "Sending request to Anthropic/claude-sonnet-4-5.");
+        Assert.DoesNotContain(task.Messages, message => message.Content.Contains("Article source details"));
     }
 
     [Fact]
@@ -125,6 +126,9 @@ public sealed class OrchestratorTests(StandInFixture standIn) : IClassFixture<St
         Assert.StartsWith("postInstructions for", suggestions.PostInstructions);
         Assert.StartsWith("imageInstructions for", suggestions.ImageInstructions);
         AssertLogged(task);
+
+        var (bare, _) = await RunAsync((orchestrator, context) => orchestrator.SuggestRssArticlePostAsync(new AiArticle { Title = "Oaks turn early", Author = null! }, null, null, AiTextProvider.ChatGPT, context, context.CancellationToken));
+        Assert.StartsWith("englishTopic for", bare.EnglishTopic);
     }
 
     [Theory]

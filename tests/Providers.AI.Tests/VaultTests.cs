@@ -179,9 +179,10 @@ public sealed class VaultTests
 
         Assert.Equal(3, imported);
         Assert.Equal(
-            new[] { "ChatGPT/FacePage OpenAI key/sk-legacy", "OpenAI/personal/sk-personal", "Mistral/m/mistral-key" }.Order(),
+            new[] { "OpenAI/FacePage OpenAI key/sk-legacy", "OpenAI/personal/sk-personal", "Mistral/m/mistral-key" }.Order(),
             document.Keys.Select(key => $"{key.ProviderId}/{key.Name}/{key.Value}").Order());
         Assert.Equal("personal", document.SelectedKeys["OpenAI"]);
+        Assert.DoesNotContain(document.Providers, provider => provider.Id == "ChatGPT");
         Assert.Equal("m", document.SelectedKeys["Mistral"]);
         Assert.Equal(AiModelCapability.TextGeneration | AiModelCapability.ImageInput, document.Models.Single(model => model.Id == "gpt-4o").Capabilities);
         Assert.Equal("Gemini", document.Models.Single(model => model.Id == "imagen-4.0-generate-001").ProviderId);

@@ -112,6 +112,16 @@ public sealed class AiTaskManager
             tasks.Add(task);
         }
 
+        task.Cancellation.Token.Register(() =>
+        {
+            lock (task)
+            {
+                if (task.Status == AiTaskStatus.Queued)
+                {
+                    Finish(task, AiTaskStatus.Cancelled, null, null);
+                }
+            }
+        });
         Log.Debug("Queued AI task {TaskName} ({TaskId})", task.Name, task.Id);
         queue.Writer.TryWrite(task);
         OnChanged();
@@ -149,13 +159,16 @@ public sealed class AiTaskManager
 
     private async Task RunTaskAsync(AiTaskRecord task)
     {
-        if (task.Cancellation.IsCancellationRequested)
+        lock (task)
         {
-            Finish(task, AiTaskStatus.Cancelled, null, null);
-            return;
+            if (task.Status != AiTaskStatus.Queued)
+            {
+                return;
+            }
+
+            task.Status = AiTaskStatus.Running;
         }
 
-        task.Status = AiTaskStatus.Running;
         task.CurrentAction = string.IsNullOrWhiteSpace(task.Purpose) ? task.Name : task.Purpose;
         OnChanged();
         var context = new AiTaskContext(

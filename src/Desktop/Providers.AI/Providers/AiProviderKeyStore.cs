@@ -73,14 +73,14 @@ public static class AiProviderKeyStore
         foreach (string alias in aliases)
         {
             string? selected = preferredName ?? document.SelectedKeys.GetValueOrDefault(alias);
-            var value = (selected is null
+            var value = selected is null
                 ? null
                 : document.Keys.FirstOrDefault(item => string.Equals(item.ProviderId, alias, StringComparison.OrdinalIgnoreCase) &&
-                                                      string.Equals(item.Name, selected, StringComparison.OrdinalIgnoreCase)))
-                  ?? document.Keys.FirstOrDefault(item => string.Equals(item.ProviderId, alias, StringComparison.OrdinalIgnoreCase));
+                                                      string.Equals(item.Name, selected, StringComparison.OrdinalIgnoreCase));
             if (value is not null) return value.Value;
         }
-        return null;
+        return aliases.Select(alias => document.Keys.FirstOrDefault(item => string.Equals(item.ProviderId, alias, StringComparison.OrdinalIgnoreCase)))
+            .FirstOrDefault(value => value is not null)?.Value;
     }
 
     private static string[] GetProviderAliases(string provider) => provider.ToUpperInvariant() switch

@@ -45,39 +45,47 @@ public sealed class GeminiProviderDefinition : IAiProviderDefinition
             return new AiProviderCatalogEntry(Key, Array.Empty<AiProviderModel>(), "Gemini API key is not configured in the shared provider vault.");
         }
 
-        using var request = new HttpRequestMessage(HttpMethod.Get, ModelsEndpoint);
-        request.Headers.TryAddWithoutValidation("x-goog-api-key", apiKey);
-
-        using var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        var payload = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-        if (!response.IsSuccessStatusCode)
+        var models = new List<AiProviderModel>();
+        string? pageToken = null;
+        do
         {
-            throw new HttpRequestException($"Gemini returned HTTP {(int)response.StatusCode} while listing models.", null, response.StatusCode);
-        }
+            using var request = new HttpRequestMessage(
+                HttpMethod.Get,
+                pageToken is null ? ModelsEndpoint : $"{ModelsEndpoint}{(ModelsEndpoint.Contains('?') ? '&' : '?')}pageToken={Uri.EscapeDataString(pageToken)}");
+            request.Headers.TryAddWithoutValidation("x-goog-api-key", apiKey);
 
-        using var document = JsonDocument.Parse(payload);
-        if (!document.RootElement.TryGetProperty("models", out var data) || data.ValueKind != JsonValueKind.Array)
-        {
-            throw new InvalidDataException("Gemini returned a model-list response without a models array.");
-        }
-
-        var models = data.EnumerateArray()
-            .Select(model =>
+            using var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            var payload = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
             {
-                var name = ReadString(model, "name");
-                var id = name?.StartsWith("models/", StringComparison.Ordinal) == true ? name["models/".Length..] : name;
-                return string.IsNullOrWhiteSpace(id)
-                    ? null
-                    : new AiProviderModel(
-                        Key,
-                        id,
-                        ReadString(model, "displayName") ?? id,
-                        ReadString(model, "description") ?? "Gemini API model.",
-                        ClassifyGeminiModel(id));
-            })
-            .Where(model => model is not null)
-            .Cast<AiProviderModel>()
-            .ToArray();
+                throw new HttpRequestException($"Gemini returned HTTP {(int)response.StatusCode} while listing models.", null, response.StatusCode);
+            }
+
+            using var document = JsonDocument.Parse(payload);
+            if (!document.RootElement.TryGetProperty("models", out var data) || data.ValueKind != JsonValueKind.Array)
+            {
+                throw new InvalidDataException("Gemini returned a model-list response without a models array.");
+            }
+
+            models.AddRange(data.EnumerateArray()
+                .Select(model =>
+                {
+                    var name = ReadString(model, "name");
+                    var id = name?.StartsWith("models/", StringComparison.Ordinal) == true ? name["models/".Length..] : name;
+                    return string.IsNullOrWhiteSpace(id)
+                        ? null
+                        : new AiProviderModel(
+                            Key,
+                            id,
+                            ReadString(model, "displayName") ?? id,
+                            ReadString(model, "description") ?? "Gemini API model.",
+                            ClassifyGeminiModel(id));
+                })
+                .Where(model => model is not null)
+                .Cast<AiProviderModel>());
+            pageToken = ReadString(document.RootElement, "nextPageToken");
+        }
+        while (!string.IsNullOrEmpty(pageToken));
 
         return new AiProviderCatalogEntry(Key, models);
     }

@@ -223,38 +223,47 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 				CryptographicOperations.ZeroMemory(array2);
 			}
 		}
-		AiProviderVaultDocument document = LoadDocument();
 		int importedKeys = 0;
-		foreach (var (rawProviderId, providerKeys) in legacySettings.ProviderApiKeys)
+		_gate.Wait();
+		try
 		{
-			string providerId = NormalizeProviderId(rawProviderId);
-			EnsureProvider(document, providerId);
-			foreach (var (name, text) in providerKeys)
+			AiProviderVaultDocument document = ReadDocument();
+			foreach (var (rawProviderId, providerKeys) in legacySettings.ProviderApiKeys)
 			{
-				if (!string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(text))
+				string providerId = NormalizeProviderId(rawProviderId);
+				EnsureProvider(document, providerId);
+				foreach (var (name, text) in providerKeys)
 				{
-					UpsertKey(document, providerId, name, text);
-					importedKeys++;
+					if (!string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(text))
+					{
+						UpsertKey(document, providerId, name, text);
+						importedKeys++;
+					}
 				}
 			}
-		}
-		ImportLegacyKey(document, "ChatGPT", "FacePage OpenAI key", legacySettings.OpenAiApiKey, ref importedKeys);
-		ImportLegacyKey(document, "Gemini", "FacePage Gemini key", legacySettings.GeminiApiKey, ref importedKeys);
-		ImportLegacyKey(document, "Groq", "FacePage Groq key", legacySettings.GroqApiKey, ref importedKeys);
-		foreach (KeyValuePair<string, string> pair in legacySettings.SelectedProviderApiKeys)
-		{
-			string providerId = NormalizeProviderId(pair.Key);
-			string selectedKey = pair.Value;
-			if (document.Keys.Any((AiProviderVaultKey key) => string.Equals(key.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(key.Name, selectedKey, StringComparison.OrdinalIgnoreCase)))
+			ImportLegacyKey(document, "OpenAI", "FacePage OpenAI key", legacySettings.OpenAiApiKey, ref importedKeys);
+			ImportLegacyKey(document, "Gemini", "FacePage Gemini key", legacySettings.GeminiApiKey, ref importedKeys);
+			ImportLegacyKey(document, "Groq", "FacePage Groq key", legacySettings.GroqApiKey, ref importedKeys);
+			foreach (KeyValuePair<string, string> pair in legacySettings.SelectedProviderApiKeys)
 			{
-				document.SelectedKeys[providerId] = selectedKey;
+				string providerId = NormalizeProviderId(pair.Key);
+				string selectedKey = pair.Value;
+				if (document.Keys.Any((AiProviderVaultKey key) => string.Equals(key.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(key.Name, selectedKey, StringComparison.OrdinalIgnoreCase)))
+				{
+					document.SelectedKeys[providerId] = selectedKey;
+				}
 			}
+			ImportLegacyModels(document, legacySettings.DefaultTextModels, AiModelCapability.TextGeneration);
+			ImportLegacyModels(document, legacySettings.DefaultVisionModels, AiModelCapability.TextGeneration | AiModelCapability.ImageInput);
+			ImportLegacyModels(document, legacySettings.DefaultImageModels, AiModelCapability.ImageGeneration);
+			Validate(document);
+			WriteDocument(document);
+			ClearSecrets(document);
 		}
-		ImportLegacyModels(document, legacySettings.DefaultTextModels, AiModelCapability.TextGeneration);
-		ImportLegacyModels(document, legacySettings.DefaultVisionModels, AiModelCapability.TextGeneration | AiModelCapability.ImageInput);
-		ImportLegacyModels(document, legacySettings.DefaultImageModels, AiModelCapability.ImageGeneration);
-		SaveDocument(document);
-		ClearSecrets(document);
+		finally
+		{
+			_gate.Release();
+		}
 		legacySettings.ClearSecrets();
 		string fileName = Path.Combine(AppContext.BaseDirectory, "Assets", "AIProviders.json");
 		if (File.Exists(fileName))
