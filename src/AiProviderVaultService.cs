@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using global::Providers.AI.Providers;
+using Providers.AI.Providers;
 
 namespace Providers.AI;
 
@@ -31,12 +31,12 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 			OpenAiApiKey = string.Empty;
 			GeminiApiKey = string.Empty;
 			GroqApiKey = string.Empty;
-			foreach (Dictionary<string, string> obj in ProviderApiKeys.Values)
+			foreach (Dictionary<string, string> providerKeys in ProviderApiKeys.Values)
 			{
-				string[] array4 = obj.Keys.ToArray();
-				foreach (string text in array4)
+				string[] names = providerKeys.Keys.ToArray();
+				foreach (string name in names)
 				{
-					obj[text] = string.Empty;
+					providerKeys[name] = string.Empty;
 				}
 			}
 		}
@@ -100,8 +100,8 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 	public AiProviderVaultService(string? storageDirectory = null)
 	{
 		string path = storageDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Galvaza", "Providers");
-		string invariant = string.Concat(Environment.UserName.Select((char character) => Path.GetInvalidFileNameChars().Contains(character) ? '_' : character));
-		_vaultPath = Path.Combine(path, "providers-" + invariant + ".vault");
+		string safeUserName = string.Concat(Environment.UserName.Select(character => Path.GetInvalidFileNameChars().Contains(character) ? '_' : character));
+		_vaultPath = Path.Combine(path, "providers-" + safeUserName + ".vault");
 	}
 
 	public AiProviderVaultDocument LoadDocument()
@@ -131,7 +131,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 	{
 		if (settings == null)
 		{
-			throw new ArgumentNullException("settings");
+			throw new ArgumentNullException(nameof(settings));
 		}
 		_gate.Wait();
 		try
@@ -154,7 +154,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 	{
 		if (document == null)
 		{
-			throw new ArgumentNullException("document");
+			throw new ArgumentNullException(nameof(document));
 		}
 		Validate(document);
 		_gate.Wait();
@@ -170,24 +170,24 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 
 	public void Export(string filePath, string? password = null)
 	{
-		ArgumentException.ThrowIfNullOrWhiteSpace(filePath, "filePath");
+		ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
 		AiProviderVaultDocument document = LoadDocument();
-		byte[] array = JsonSerializer.SerializeToUtf8Bytes(document, JsonOptions);
+		byte[] json = JsonSerializer.SerializeToUtf8Bytes(document, JsonOptions);
 		try
 		{
-			byte[] array2 = (string.IsNullOrEmpty(password) ? array.ToArray() : EncryptExport(array, password));
+			byte[] exportBytes = string.IsNullOrEmpty(password) ? json.ToArray() : EncryptExport(json, password);
 			try
 			{
-				File.WriteAllBytes(Path.GetFullPath(filePath), array2);
+				File.WriteAllBytes(Path.GetFullPath(filePath), exportBytes);
 			}
 			finally
 			{
-				CryptographicOperations.ZeroMemory(array2);
+				CryptographicOperations.ZeroMemory(exportBytes);
 			}
 		}
 		finally
 		{
-			CryptographicOperations.ZeroMemory(array);
+			CryptographicOperations.ZeroMemory(json);
 			ClearSecrets(document);
 		}
 	}
@@ -199,17 +199,17 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 		{
 			throw new FileNotFoundException("The original FacePage vault was not found.", path);
 		}
-		byte[] array = File.ReadAllBytes(path);
-		byte[]? array2 = null;
+		byte[] protectedBytes = File.ReadAllBytes(path);
+		byte[]? json = null;
 		LegacyFacePageSettings legacySettings;
 		try
 		{
-			array2 = ProtectedData.Unprotect(array, null, DataProtectionScope.CurrentUser);
+			json = ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser);
 			JsonSerializerOptions legacyOptions = new JsonSerializerOptions
 			{
 				PropertyNameCaseInsensitive = true
 			};
-			legacySettings = JsonSerializer.Deserialize<LegacyFacePageSettings>(array2, legacyOptions) ?? throw new InvalidDataException("The FacePage vault did not contain valid settings.");
+			legacySettings = JsonSerializer.Deserialize<LegacyFacePageSettings>(json, legacyOptions) ?? throw new InvalidDataException("The FacePage vault did not contain valid settings.");
 		}
 		catch (CryptographicException innerException)
 		{
@@ -217,10 +217,10 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 		}
 		finally
 		{
-			CryptographicOperations.ZeroMemory(array);
-			if (array2 != null)
+			CryptographicOperations.ZeroMemory(protectedBytes);
+			if (json != null)
 			{
-				CryptographicOperations.ZeroMemory(array2);
+				CryptographicOperations.ZeroMemory(json);
 			}
 		}
 		int importedKeys = 0;
@@ -232,11 +232,11 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 			{
 				string providerId = NormalizeProviderId(rawProviderId);
 				EnsureProvider(document, providerId);
-				foreach (var (name, text) in providerKeys)
+				foreach (var (name, value) in providerKeys)
 				{
-					if (!string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(text))
+					if (!string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(value))
 					{
-						UpsertKey(document, providerId, name, text);
+						UpsertKey(document, providerId, name, value);
 						importedKeys++;
 					}
 				}
@@ -248,7 +248,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 			{
 				string providerId = NormalizeProviderId(pair.Key);
 				string selectedKey = pair.Value;
-				if (document.Keys.Any((AiProviderVaultKey key) => string.Equals(key.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(key.Name, selectedKey, StringComparison.OrdinalIgnoreCase)))
+				if (document.Keys.Any(key => string.Equals(key.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(key.Name, selectedKey, StringComparison.OrdinalIgnoreCase)))
 				{
 					document.SelectedKeys[providerId] = selectedKey;
 				}
@@ -265,38 +265,38 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 			_gate.Release();
 		}
 		legacySettings.ClearSecrets();
-		string fileName = Path.Combine(AppContext.BaseDirectory, "Assets", "AIProviders.json");
-		if (File.Exists(fileName))
+		string inventoryPath = Path.Combine(AppContext.BaseDirectory, "Assets", "AIProviders.json");
+		if (File.Exists(inventoryPath))
 		{
-			Import(fileName);
+			Import(inventoryPath);
 		}
 		return importedKeys;
 	}
 
 	public void Import(string filePath, string? password = null)
 	{
-		ArgumentException.ThrowIfNullOrWhiteSpace(filePath, "filePath");
-		byte[] array = File.ReadAllBytes(Path.GetFullPath(filePath));
-		byte[]? array2 = null;
+		ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
+		byte[] fileBytes = File.ReadAllBytes(Path.GetFullPath(filePath));
+		byte[]? json = null;
 		try
 		{
-			if (IsProviderInventory(array))
+			if (IsProviderInventory(fileBytes))
 			{
-				ImportProviderInventory(array);
+				ImportProviderInventory(fileBytes);
 				return;
 			}
-			array2 = (IsEncryptedExport(array) ? DecryptExport(array, password) : array.ToArray());
-			AiProviderVaultDocument aiProviderVaultDocument = JsonSerializer.Deserialize<AiProviderVaultDocument>(array2) ?? throw new InvalidDataException("The selected file does not contain a provider vault.");
+			json = IsEncryptedExport(fileBytes) ? DecryptExport(fileBytes, password) : fileBytes.ToArray();
+			AiProviderVaultDocument aiProviderVaultDocument = JsonSerializer.Deserialize<AiProviderVaultDocument>(json) ?? throw new InvalidDataException("The selected file does not contain a provider vault.");
 			Validate(aiProviderVaultDocument);
 			SaveDocument(aiProviderVaultDocument);
 			ClearSecrets(aiProviderVaultDocument);
 		}
 		finally
 		{
-			CryptographicOperations.ZeroMemory(array);
-			if (array2 != null)
+			CryptographicOperations.ZeroMemory(fileBytes);
+			if (json != null)
 			{
-				CryptographicOperations.ZeroMemory(array2);
+				CryptographicOperations.ZeroMemory(json);
 			}
 		}
 	}
@@ -309,27 +309,27 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 			WriteDocument(aiProviderVaultDocument);
 			return aiProviderVaultDocument;
 		}
-		byte[] array = File.ReadAllBytes(_vaultPath);
-		byte[]? array2 = null;
+		byte[] protectedBytes = File.ReadAllBytes(_vaultPath);
+		byte[]? json = null;
 		try
 		{
-			array2 = ProtectedData.Unprotect(array, DpapiEntropy, DataProtectionScope.CurrentUser);
-			AiProviderVaultDocument aiProviderVaultDocument = JsonSerializer.Deserialize<AiProviderVaultDocument>(array2) ?? throw new InvalidDataException("The AI provider vault is empty or invalid.");
-			using JsonDocument jsonDocument = JsonDocument.Parse(array2);
+			json = ProtectedData.Unprotect(protectedBytes, DpapiEntropy, DataProtectionScope.CurrentUser);
+			AiProviderVaultDocument aiProviderVaultDocument = JsonSerializer.Deserialize<AiProviderVaultDocument>(json) ?? throw new InvalidDataException("The AI provider vault is empty or invalid.");
+			using JsonDocument jsonDocument = JsonDocument.Parse(json);
 			JsonElement root = jsonDocument.RootElement;
 			if (root.TryGetProperty("Models", out var modelsElement) && modelsElement.ValueKind == JsonValueKind.Array)
 			{
-				DateTimeOffset value = new DateTimeOffset(File.GetLastWriteTimeUtc(_vaultPath), TimeSpan.Zero);
-				JsonElement[] array3 = modelsElement.EnumerateArray().ToArray();
-				for (int k = 0; k < Math.Min(array3.Length, aiProviderVaultDocument.Models.Count); k++)
+				DateTimeOffset lastWriteUtc = new DateTimeOffset(File.GetLastWriteTimeUtc(_vaultPath), TimeSpan.Zero);
+				JsonElement[] modelElements = modelsElement.EnumerateArray().ToArray();
+				for (int k = 0; k < Math.Min(modelElements.Length, aiProviderVaultDocument.Models.Count); k++)
 				{
-					JsonElement jsonElement = array3[k];
-					if (!jsonElement.TryGetProperty("AddedUtc", out root) && !jsonElement.TryGetProperty("addedUtc", out root))
+					JsonElement modelElement = modelElements[k];
+					if (!modelElement.TryGetProperty("AddedUtc", out _) && !modelElement.TryGetProperty("addedUtc", out _))
 					{
-						aiProviderVaultDocument.Models[k].AddedUtc = value;
+						aiProviderVaultDocument.Models[k].AddedUtc = lastWriteUtc;
 					}
 				}
-				if (array3.Any((JsonElement model) => !model.TryGetProperty("AddedUtc", out var added) && !model.TryGetProperty("addedUtc", out added)))
+				if (modelElements.Any(model => !model.TryGetProperty("AddedUtc", out var added) && !model.TryGetProperty("addedUtc", out added)))
 				{
 					WriteDocument(aiProviderVaultDocument);
 				}
@@ -342,10 +342,10 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 		}
 		finally
 		{
-			CryptographicOperations.ZeroMemory(array);
-			if (array2 != null)
+			CryptographicOperations.ZeroMemory(protectedBytes);
+			if (json != null)
 			{
-				CryptographicOperations.ZeroMemory(array2);
+				CryptographicOperations.ZeroMemory(json);
 			}
 		}
 	}
@@ -358,25 +358,25 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 			throw new InvalidOperationException("The provider vault path has no parent directory.");
 		}
 		Directory.CreateDirectory(directoryName);
-		byte[] array = JsonSerializer.SerializeToUtf8Bytes(document, JsonOptions);
-		byte[]? array2 = null;
-		string destinationFileName = _vaultPath + ".tmp";
+		byte[] json = JsonSerializer.SerializeToUtf8Bytes(document, JsonOptions);
+		byte[]? protectedBytes = null;
+		string temporaryPath = _vaultPath + ".tmp";
 		try
 		{
-			array2 = ProtectedData.Protect(array, DpapiEntropy, DataProtectionScope.CurrentUser);
-			File.WriteAllBytes(destinationFileName, array2);
-			File.Move(destinationFileName, _vaultPath, overwrite: true);
+			protectedBytes = ProtectedData.Protect(json, DpapiEntropy, DataProtectionScope.CurrentUser);
+			File.WriteAllBytes(temporaryPath, protectedBytes);
+			File.Move(temporaryPath, _vaultPath, overwrite: true);
 		}
 		finally
 		{
-			CryptographicOperations.ZeroMemory(array);
-			if (array2 != null)
+			CryptographicOperations.ZeroMemory(json);
+			if (protectedBytes != null)
 			{
-				CryptographicOperations.ZeroMemory(array2);
+				CryptographicOperations.ZeroMemory(protectedBytes);
 			}
-			if (File.Exists(destinationFileName))
+			if (File.Exists(temporaryPath))
 			{
-				File.Delete(destinationFileName);
+				File.Delete(temporaryPath);
 			}
 		}
 	}
@@ -392,37 +392,37 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 		AiProviderVaultDocument document = LoadDocument();
 		foreach (JsonElement item in providersElement.EnumerateArray())
 		{
-			string? type = ReadString(item, "name");
-			if (string.IsNullOrWhiteSpace(type))
+			string? providerId = ReadString(item, "name");
+			if (string.IsNullOrWhiteSpace(providerId))
 			{
 				continue;
 			}
-			string text = ReadString(item, "endpointUrl") ?? string.Empty;
-			AiProviderVaultProvider? aiProviderVaultProvider = document.Providers.FirstOrDefault((AiProviderVaultProvider provider) => string.Equals(provider.Id, type, StringComparison.OrdinalIgnoreCase));
+			string endpoint = ReadString(item, "endpointUrl") ?? string.Empty;
+			AiProviderVaultProvider? aiProviderVaultProvider = document.Providers.FirstOrDefault(provider => string.Equals(provider.Id, providerId, StringComparison.OrdinalIgnoreCase));
 			if (aiProviderVaultProvider == null)
 			{
 				aiProviderVaultProvider = new AiProviderVaultProvider
 				{
-					Id = type,
-					Name = type,
-					AuthenticationMode = GetDefaultAuthenticationMode(type)
+					Id = providerId,
+					Name = providerId,
+					AuthenticationMode = GetDefaultAuthenticationMode(providerId)
 				};
 				document.Providers.Add(aiProviderVaultProvider);
 			}
-			if (!string.IsNullOrWhiteSpace(text))
+			if (!string.IsNullOrWhiteSpace(endpoint))
 			{
-				aiProviderVaultProvider.Endpoint = text;
+				aiProviderVaultProvider.Endpoint = endpoint;
 			}
-			if (item.TryGetProperty("models", out var value) && value.ValueKind == JsonValueKind.Array)
+			if (item.TryGetProperty("models", out var models) && models.ValueKind == JsonValueKind.Array)
 			{
-				foreach (JsonElement item2 in value.EnumerateArray())
+				foreach (JsonElement modelElement in models.EnumerateArray())
 				{
-					string? modelId = ((item2.ValueKind == JsonValueKind.String) ? item2.GetString() : ReadString(item2, "id"));
-					if (!string.IsNullOrWhiteSpace(modelId) && !document.Models.Any((AiProviderVaultModel model) => string.Equals(model.ProviderId, type, StringComparison.OrdinalIgnoreCase) && string.Equals(model.Id, modelId, StringComparison.OrdinalIgnoreCase)))
+					string? modelId = modelElement.ValueKind == JsonValueKind.String ? modelElement.GetString() : ReadString(modelElement, "id");
+					if (!string.IsNullOrWhiteSpace(modelId) && !document.Models.Any(model => string.Equals(model.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(model.Id, modelId, StringComparison.OrdinalIgnoreCase)))
 					{
 						document.Models.Add(new AiProviderVaultModel
 						{
-							ProviderId = type,
+							ProviderId = providerId,
 							Id = modelId,
 							DisplayName = modelId,
 							Details = "Imported model ID from the current-user AI provider inventory.",
@@ -431,52 +431,52 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 					}
 				}
 			}
-			if (!item.TryGetProperty("keys", out var value2) || value2.ValueKind != JsonValueKind.Array)
+			if (!item.TryGetProperty("keys", out var keys) || keys.ValueKind != JsonValueKind.Array)
 			{
 				continue;
 			}
-			foreach (JsonElement item3 in value2.EnumerateArray())
+			foreach (JsonElement keyElement in keys.EnumerateArray())
 			{
-				string? text2 = ReadString(item3, "name");
-				string? text3 = ReadString(item3, "encryptedValue");
-				if (string.IsNullOrWhiteSpace(text2) || string.IsNullOrWhiteSpace(text3))
+				string? keyName = ReadString(keyElement, "name");
+				string? encryptedValue = ReadString(keyElement, "encryptedValue");
+				if (string.IsNullOrWhiteSpace(keyName) || string.IsNullOrWhiteSpace(encryptedValue))
 				{
 					continue;
 				}
 				string prefix = "dpapi-currentuser:";
-				if (!text3.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+				if (!encryptedValue.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
 				{
-					throw new InvalidDataException($"The inventory key named '{text2}' for {type} is not encrypted with Windows DPAPI CurrentUser.");
+					throw new InvalidDataException($"The inventory key named '{keyName}' for {providerId} is not encrypted with Windows DPAPI CurrentUser.");
 				}
-				byte[] array = Convert.FromBase64String(text3.Substring(prefix.Length));
-				byte[] array2 = ProtectedData.Unprotect(array, null, DataProtectionScope.CurrentUser);
+				byte[] protectedBytes = Convert.FromBase64String(encryptedValue.Substring(prefix.Length));
+				byte[] keyBytes = ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser);
 				try
 				{
-					string text4 = Encoding.UTF8.GetString(array2);
-					if (string.IsNullOrWhiteSpace(text4))
+					string keyValue = Encoding.UTF8.GetString(keyBytes);
+					if (string.IsNullOrWhiteSpace(keyValue))
 					{
 						continue;
 					}
-					AiProviderVaultKey? aiProviderVaultKey = document.Keys.FirstOrDefault((AiProviderVaultKey key) => string.Equals(key.ProviderId, type, StringComparison.OrdinalIgnoreCase) && string.Equals(key.Name, text2, StringComparison.OrdinalIgnoreCase));
+					AiProviderVaultKey? aiProviderVaultKey = document.Keys.FirstOrDefault(key => string.Equals(key.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(key.Name, keyName, StringComparison.OrdinalIgnoreCase));
 					if (aiProviderVaultKey == null)
 					{
 						document.Keys.Add(new AiProviderVaultKey
 						{
-							ProviderId = type,
-							Name = text2,
-							Value = text4
+							ProviderId = providerId,
+							Name = keyName,
+							Value = keyValue
 						});
 					}
 					else
 					{
-						aiProviderVaultKey.Value = text4;
+						aiProviderVaultKey.Value = keyValue;
 					}
-					document.SelectedKeys.TryAdd(type, text2);
+					document.SelectedKeys.TryAdd(providerId, keyName);
 				}
 				finally
 				{
-					CryptographicOperations.ZeroMemory(array);
-					CryptographicOperations.ZeroMemory(array2);
+					CryptographicOperations.ZeroMemory(protectedBytes);
+					CryptographicOperations.ZeroMemory(keyBytes);
 				}
 			}
 		}
@@ -511,7 +511,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 
 	private static void UpsertKey(AiProviderVaultDocument document, string providerId, string name, string value)
 	{
-		AiProviderVaultKey? aiProviderVaultKey = document.Keys.FirstOrDefault((AiProviderVaultKey item) => string.Equals(item.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+		AiProviderVaultKey? aiProviderVaultKey = document.Keys.FirstOrDefault(item => string.Equals(item.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
 		if (aiProviderVaultKey == null)
 		{
 			document.Keys.Add(new AiProviderVaultKey
@@ -542,7 +542,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 
 	private static void EnsureProvider(AiProviderVaultDocument document, string providerId)
 	{
-		if (document.Providers.Any((AiProviderVaultProvider provider) => string.Equals(provider.Id, providerId, StringComparison.OrdinalIgnoreCase)))
+		if (document.Providers.Any(provider => string.Equals(provider.Id, providerId, StringComparison.OrdinalIgnoreCase)))
 		{
 			return;
 		}
@@ -577,7 +577,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 			}
 			string providerId = NormalizeProviderId(rawProviderId);
 			EnsureProvider(document, providerId);
-			AiProviderVaultModel? aiProviderVaultModel = document.Models.FirstOrDefault((AiProviderVaultModel item) => string.Equals(item.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(item.Id, modelId, StringComparison.OrdinalIgnoreCase));
+			AiProviderVaultModel? aiProviderVaultModel = document.Models.FirstOrDefault(item => string.Equals(item.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) && string.Equals(item.Id, modelId, StringComparison.OrdinalIgnoreCase));
 			if (aiProviderVaultModel == null)
 			{
 				document.Models.Add(new AiProviderVaultModel
@@ -600,21 +600,21 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 
 	internal static AiModelCapability InferCapabilities(string modelId)
 	{
-		string text = modelId.ToLowerInvariant();
-		if (text.Contains("embed") || text.Contains("rerank") || text.Contains("whisper") || text.Contains("tts") || text.Contains("audio") || text.Contains("moderation"))
+		string normalized = modelId.ToLowerInvariant();
+		if (normalized.Contains("embed") || normalized.Contains("rerank") || normalized.Contains("whisper") || normalized.Contains("tts") || normalized.Contains("audio") || normalized.Contains("moderation"))
 		{
 			return AiModelCapability.None;
 		}
-		AiModelCapability aiModelCapability = AiModelCapability.TextGeneration;
-		if (text.Contains("vision") || text.Contains("-vl") || text.Contains("llava") || text.Contains("4o"))
+		AiModelCapability capability = AiModelCapability.TextGeneration;
+		if (normalized.Contains("vision") || normalized.Contains("-vl") || normalized.Contains("llava") || normalized.Contains("4o"))
 		{
-			aiModelCapability |= AiModelCapability.ImageInput;
+			capability |= AiModelCapability.ImageInput;
 		}
-		if (text.Contains("imagen") || text.Contains("dall-e") || text.Contains("imagegen") || text.Contains("image-generation"))
+		if (normalized.Contains("imagen") || normalized.Contains("dall-e") || normalized.Contains("imagegen") || normalized.Contains("image-generation"))
 		{
 			return AiModelCapability.ImageGeneration;
 		}
-		return aiModelCapability;
+		return capability;
 	}
 
 	private static AiProviderVaultDocument CreateInitialDocument()
@@ -650,7 +650,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 	{
 		AiProviderSettingsSnapshot aiProviderSettingsSnapshot = new AiProviderSettingsSnapshot
 		{
-			ProviderApiKeys = document.Keys.Where((AiProviderVaultKey key) => !string.IsNullOrWhiteSpace(key.ProviderId) && !string.IsNullOrWhiteSpace(key.Name)).GroupBy((AiProviderVaultKey key) => key.ProviderId, StringComparer.OrdinalIgnoreCase).ToDictionary((IGrouping<string, AiProviderVaultKey> group) => group.Key, (IGrouping<string, AiProviderVaultKey> group) => group.GroupBy((AiProviderVaultKey key) => key.Name, StringComparer.OrdinalIgnoreCase).ToDictionary((IGrouping<string, AiProviderVaultKey> keys) => keys.Key, (IGrouping<string, AiProviderVaultKey> keys) => keys.Last().Value, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase),
+			ProviderApiKeys = document.Keys.Where(key => !string.IsNullOrWhiteSpace(key.ProviderId) && !string.IsNullOrWhiteSpace(key.Name)).GroupBy(key => key.ProviderId, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.GroupBy(key => key.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(keys => keys.Key, keys => keys.Last().Value, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase),
 			SelectedProviderApiKeys = new Dictionary<string, string>(document.SelectedKeys, StringComparer.OrdinalIgnoreCase),
 			DefaultTextModels = new Dictionary<string, string>(document.DefaultTextModels ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase),
 			DefaultVisionModels = new Dictionary<string, string>(document.DefaultVisionModels ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase),
@@ -665,16 +665,16 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 
 	private static string GetSelectedKey(AiProviderSettingsSnapshot settings, string providerId)
 	{
-		if (!settings.ProviderApiKeys.TryGetValue(providerId, out var value))
+		if (!settings.ProviderApiKeys.TryGetValue(providerId, out var keys))
 		{
 			return string.Empty;
 		}
-		string? key = settings.SelectedProviderApiKeys.GetValueOrDefault(providerId);
-		if (key != null && value.TryGetValue(key, out var value2))
+		string? selectedName = settings.SelectedProviderApiKeys.GetValueOrDefault(providerId);
+		if (selectedName != null && keys.TryGetValue(selectedName, out var selectedValue))
 		{
-			return value2;
+			return selectedValue;
 		}
-		return value.Values.FirstOrDefault() ?? string.Empty;
+		return keys.Values.FirstOrDefault() ?? string.Empty;
 	}
 
 	private static void Validate(AiProviderVaultDocument document)
@@ -683,30 +683,30 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 		{
 			throw new InvalidDataException($"Unsupported provider vault schema version {document.SchemaVersion}.");
 		}
-		if (document.Providers.Any((AiProviderVaultProvider provider) => string.IsNullOrWhiteSpace(provider.Id) || string.IsNullOrWhiteSpace(provider.Name)))
+		if (document.Providers.Any(provider => string.IsNullOrWhiteSpace(provider.Id) || string.IsNullOrWhiteSpace(provider.Name)))
 		{
 			throw new InvalidDataException("Every provider must have an ID and a name.");
 		}
-		if (document.Models.Any((AiProviderVaultModel model) => string.IsNullOrWhiteSpace(model.ProviderId) || string.IsNullOrWhiteSpace(model.Id)))
+		if (document.Models.Any(model => string.IsNullOrWhiteSpace(model.ProviderId) || string.IsNullOrWhiteSpace(model.Id)))
 		{
 			throw new InvalidDataException("Every model must have a provider ID and model ID.");
 		}
-		if (document.Keys.Any((AiProviderVaultKey key) => string.IsNullOrWhiteSpace(key.ProviderId) || string.IsNullOrWhiteSpace(key.Name)))
+		if (document.Keys.Any(key => string.IsNullOrWhiteSpace(key.ProviderId) || string.IsNullOrWhiteSpace(key.Name)))
 		{
 			throw new InvalidDataException("Every key must have a provider ID and a name.");
 		}
-		if (document.TaskDefaults.Any((KeyValuePair<string, AiTaskProviderSelection> pair) => string.IsNullOrWhiteSpace(pair.Key) || string.IsNullOrWhiteSpace(pair.Value.ProviderId) || string.IsNullOrWhiteSpace(pair.Value.ModelId)))
+		if (document.TaskDefaults.Any(pair => string.IsNullOrWhiteSpace(pair.Key) || string.IsNullOrWhiteSpace(pair.Value.ProviderId) || string.IsNullOrWhiteSpace(pair.Value.ModelId)))
 		{
 			throw new InvalidDataException("Every AI task default must have a usage name, provider ID, and model ID.");
 		}
-		EnsureUnique(document.Providers.Select((AiProviderVaultProvider provider) => provider.Id), "provider ID");
-		EnsureUnique(document.Models.Select((AiProviderVaultModel model) => model.ProviderId + "\0" + model.Id), "provider/model ID");
-		EnsureUnique(document.Keys.Select((AiProviderVaultKey key) => key.ProviderId + "\0" + key.Name), "provider/key name");
+		EnsureUnique(document.Providers.Select(provider => provider.Id), "provider ID");
+		EnsureUnique(document.Models.Select(model => model.ProviderId + "\0" + model.Id), "provider/model ID");
+		EnsureUnique(document.Keys.Select(key => key.ProviderId + "\0" + key.Name), "provider/key name");
 	}
 
 	private static void EnsureUnique(IEnumerable<string> values, string description)
 	{
-		if (values.GroupBy((string value) => value, StringComparer.OrdinalIgnoreCase).Any((IGrouping<string, string> group) => group.Count() > 1))
+		if (values.GroupBy(value => value, StringComparer.OrdinalIgnoreCase).Any(group => group.Count() > 1))
 		{
 			throw new InvalidDataException("The provider vault contains a duplicate " + description + ".");
 		}
@@ -715,30 +715,30 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 	private static byte[] EncryptExport(ReadOnlySpan<byte> plaintext, string password)
 	{
 		ValidatePassword(password);
-		byte[] array = RandomNumberGenerator.GetBytes(16);
-		byte[] array2 = RandomNumberGenerator.GetBytes(12);
-		byte[] array3 = Rfc2898DeriveBytes.Pbkdf2(password, array, 600000, HashAlgorithmName.SHA256, 32);
-		byte[] array4 = new byte[plaintext.Length];
-		byte[] array5 = new byte[16];
+		byte[] salt = RandomNumberGenerator.GetBytes(16);
+		byte[] nonce = RandomNumberGenerator.GetBytes(12);
+		byte[] key = Rfc2898DeriveBytes.Pbkdf2(password, salt, Pbkdf2Iterations, HashAlgorithmName.SHA256, 32);
+		byte[] ciphertext = new byte[plaintext.Length];
+		byte[] tag = new byte[16];
 		try
 		{
-			using AesGcm aesGcm = new AesGcm(array3, array5.Length);
-			aesGcm.Encrypt(array2, plaintext, array4, array5, Encoding.UTF8.GetBytes("Galvaza.AiProviderVault.Encrypted.v1"));
+			using AesGcm aesGcm = new AesGcm(key, tag.Length);
+			aesGcm.Encrypt(nonce, plaintext, ciphertext, tag, Encoding.UTF8.GetBytes(EncryptedExportMarker));
 			return JsonSerializer.SerializeToUtf8Bytes(new EncryptedExportEnvelope
 			{
-				Format = "Galvaza.AiProviderVault.Encrypted.v1",
-				Iterations = 600000,
-				Salt = Convert.ToBase64String(array),
-				Nonce = Convert.ToBase64String(array2),
-				Tag = Convert.ToBase64String(array5),
-				Ciphertext = Convert.ToBase64String(array4)
+				Format = EncryptedExportMarker,
+				Iterations = Pbkdf2Iterations,
+				Salt = Convert.ToBase64String(salt),
+				Nonce = Convert.ToBase64String(nonce),
+				Tag = Convert.ToBase64String(tag),
+				Ciphertext = Convert.ToBase64String(ciphertext)
 			}, JsonOptions);
 		}
 		finally
 		{
-			CryptographicOperations.ZeroMemory(array3);
-			CryptographicOperations.ZeroMemory(array4);
-			CryptographicOperations.ZeroMemory(array5);
+			CryptographicOperations.ZeroMemory(key);
+			CryptographicOperations.ZeroMemory(ciphertext);
+			CryptographicOperations.ZeroMemory(tag);
 		}
 	}
 
@@ -750,46 +750,46 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 		}
 		ValidatePassword(password);
 		EncryptedExportEnvelope encryptedExportEnvelope = JsonSerializer.Deserialize<EncryptedExportEnvelope>(input) ?? throw new InvalidDataException("The encrypted provider export is invalid.");
-		if (!string.Equals(encryptedExportEnvelope.Format, "Galvaza.AiProviderVault.Encrypted.v1", StringComparison.Ordinal) || encryptedExportEnvelope.Iterations < 100000 || encryptedExportEnvelope.Iterations > 2000000)
+		if (!string.Equals(encryptedExportEnvelope.Format, EncryptedExportMarker, StringComparison.Ordinal) || encryptedExportEnvelope.Iterations < 100000 || encryptedExportEnvelope.Iterations > 2000000)
 		{
 			throw new InvalidDataException("The encrypted provider export has unsupported encryption settings.");
 		}
-		byte[] array = Convert.FromBase64String(encryptedExportEnvelope.Salt);
-		byte[] array2 = Convert.FromBase64String(encryptedExportEnvelope.Nonce);
-		byte[] array3 = Convert.FromBase64String(encryptedExportEnvelope.Tag);
-		byte[] array4 = Convert.FromBase64String(encryptedExportEnvelope.Ciphertext);
-		byte[] array5 = Rfc2898DeriveBytes.Pbkdf2(password, array, encryptedExportEnvelope.Iterations, HashAlgorithmName.SHA256, 32);
-		byte[] array6 = new byte[array4.Length];
+		byte[] salt = Convert.FromBase64String(encryptedExportEnvelope.Salt);
+		byte[] nonce = Convert.FromBase64String(encryptedExportEnvelope.Nonce);
+		byte[] tag = Convert.FromBase64String(encryptedExportEnvelope.Tag);
+		byte[] ciphertext = Convert.FromBase64String(encryptedExportEnvelope.Ciphertext);
+		byte[] key = Rfc2898DeriveBytes.Pbkdf2(password, salt, encryptedExportEnvelope.Iterations, HashAlgorithmName.SHA256, 32);
+		byte[] plaintext = new byte[ciphertext.Length];
 		try
 		{
-			using AesGcm aesGcm = new AesGcm(array5, array3.Length);
-			aesGcm.Decrypt(array2, array4, array3, array6, Encoding.UTF8.GetBytes("Galvaza.AiProviderVault.Encrypted.v1"));
-			return array6;
+			using AesGcm aesGcm = new AesGcm(key, tag.Length);
+			aesGcm.Decrypt(nonce, ciphertext, tag, plaintext, Encoding.UTF8.GetBytes(EncryptedExportMarker));
+			return plaintext;
 		}
 		catch
 		{
-			CryptographicOperations.ZeroMemory(array6);
+			CryptographicOperations.ZeroMemory(plaintext);
 			throw;
 		}
 		finally
 		{
-			CryptographicOperations.ZeroMemory(array5);
-			CryptographicOperations.ZeroMemory(array4);
-			CryptographicOperations.ZeroMemory(array3);
+			CryptographicOperations.ZeroMemory(key);
+			CryptographicOperations.ZeroMemory(ciphertext);
+			CryptographicOperations.ZeroMemory(tag);
 		}
 	}
 
 	private static bool IsEncryptedExport(ReadOnlySpan<byte> input)
 	{
 		using JsonDocument jsonDocument = JsonDocument.Parse(input.ToArray());
-		return (jsonDocument.RootElement.TryGetProperty("Format", out var value) || jsonDocument.RootElement.TryGetProperty("format", out value)) && string.Equals(value.GetString(), "Galvaza.AiProviderVault.Encrypted.v1", StringComparison.Ordinal);
+		return (jsonDocument.RootElement.TryGetProperty("Format", out var value) || jsonDocument.RootElement.TryGetProperty("format", out value)) && string.Equals(value.GetString(), EncryptedExportMarker, StringComparison.Ordinal);
 	}
 
 	private static void ValidatePassword(string password)
 	{
-		if (password.Length < 8)
+		if (password.Length < MinimumPasswordLength)
 		{
-			throw new ArgumentException("Export passwords must contain at least eight characters.", "password");
+			throw new ArgumentException("Export passwords must contain at least eight characters.", nameof(password));
 		}
 	}
 
