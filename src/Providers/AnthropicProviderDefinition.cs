@@ -63,7 +63,7 @@ public sealed class AnthropicProviderDefinition : IAiProviderDefinition
             {
                 var id = ReadString(model, "id");
                 var created = ReadString(model, "created_at");
-                long? created_at = DateTimeOffset.TryParse(created, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsedCreated)
+                long? createdUnixSeconds = DateTimeOffset.TryParse(created, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsedCreated)
                     ? parsedCreated.ToUnixTimeSeconds()
                     : null;
 
@@ -75,7 +75,7 @@ public sealed class AnthropicProviderDefinition : IAiProviderDefinition
                         ReadString(model, "display_name") ?? id,
                         created is null ? "Anthropic Messages API model." : $"Created: {created}",
                         AiModelCapability.TextGeneration | (id.Contains("vision", StringComparison.OrdinalIgnoreCase) ? AiModelCapability.ImageInput : AiModelCapability.None),
-                        created_at);
+                        createdUnixSeconds);
             })
             .Where(model => model is not null)
             .Cast<AiProviderModel>()

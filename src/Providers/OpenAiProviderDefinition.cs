@@ -117,8 +117,8 @@ public sealed class OpenAiProviderDefinition() : OpenAiCompatibleProviderDefinit
             try
             {
                 using var document = JsonDocument.Parse(responseBody);
-                if (document.RootElement.TryGetProperty("error", out var properties) &&
-                    properties.TryGetProperty("message", out var message) &&
+                if (document.RootElement.TryGetProperty("error", out var errorObject) &&
+                    errorObject.TryGetProperty("message", out var message) &&
                     message.ValueKind == JsonValueKind.String)
                 {
                     error = message.GetString();
